@@ -220,7 +220,7 @@ namespace WelleNia
             var list = new List<DeviceItem>();
             try
             {
-                foreach (var i in BtLib.ScanDevices(Config.TimeoutMultiplier))
+                foreach (var i in BtLib.ScanDevices(tm))
                 {
                     var c = Config.GetConfig(i.address);
                     // Bits 8-12 of the class of device hold the Bluetooth major device class, and
