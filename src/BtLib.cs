@@ -16,11 +16,9 @@ namespace WelleNia
     {
         public static bool IsBluetoothEnabled()
         {
-            var radioParams = new BLUETOOTH_FIND_RADIO_PARAMS { dwSize = Marshal.SizeOf<BLUETOOTH_FIND_RADIO_PARAMS>() };
-            IntPtr find = BluetoothFindFirstRadio(ref radioParams, out IntPtr radio);
-            if (find == IntPtr.Zero) return false;
+            IntPtr radio = FindFirstRadio();
+            if (radio == IntPtr.Zero) return false;
             CloseHandle(radio);
-            BluetoothFindRadioClose(find);
             return true;
         }
 
@@ -31,10 +29,8 @@ namespace WelleNia
         public static List<BLUETOOTH_DEVICE_INFO> ScanDevices(byte timeoutMultiplier)
         {
             var devices = new List<BLUETOOTH_DEVICE_INFO>();
-            var radioParams = new BLUETOOTH_FIND_RADIO_PARAMS { dwSize = Marshal.SizeOf<BLUETOOTH_FIND_RADIO_PARAMS>() };
-            IntPtr radioFind = BluetoothFindFirstRadio(ref radioParams, out IntPtr radio);
-            if (radioFind == IntPtr.Zero) return devices;
-            BluetoothFindRadioClose(radioFind);
+            IntPtr radio = FindFirstRadio();
+            if (radio == IntPtr.Zero) return devices;
             try
             {
                 var search = new BLUETOOTH_DEVICE_SEARCH_PARAMS
@@ -133,6 +129,18 @@ namespace WelleNia
         public static extern uint WaitForSingleObject(IntPtr hHandle, int dwMilliseconds);
         [DllImport(Kernel32)]
         public static extern bool CloseHandle(IntPtr hObject);
+
+        /// <summary>
+        /// The handle of the first Bluetooth radio, to be closed by the caller, or zero.
+        /// </summary>
+        static IntPtr FindFirstRadio()
+        {
+            var radioParams = new BLUETOOTH_FIND_RADIO_PARAMS { dwSize = Marshal.SizeOf<BLUETOOTH_FIND_RADIO_PARAMS>() };
+            IntPtr find = BluetoothFindFirstRadio(ref radioParams, out IntPtr radio);
+            if (find == IntPtr.Zero) return IntPtr.Zero;
+            BluetoothFindRadioClose(find);
+            return radio;
+        }
 
         static readonly Dictionary<string, IntPtr> libraries = new Dictionary<string, IntPtr>();
 
