@@ -48,11 +48,9 @@ namespace WelleNia
                 IntPtr find = BluetoothFindFirstDevice(ref search, ref info);
                 if (find != IntPtr.Zero)
                 {
-                    do
-                    {
-                        devices.Add(info);
-                        info = new BLUETOOTH_DEVICE_INFO { dwSize = Marshal.SizeOf<BLUETOOTH_DEVICE_INFO>() };
-                    } while (BluetoothFindNextDevice(find, ref info));
+                    // The list takes a copy of the structure, so it can be filled again.
+                    do devices.Add(info);
+                    while (BluetoothFindNextDevice(find, ref info));
                     BluetoothFindDeviceClose(find);
                 }
             }
