@@ -24,8 +24,8 @@ namespace WelleNia
         }
 
         /// <summary>
-        /// Unknown commands match nothing and leave the list empty. All exceptions are swallowed,
-        /// so files written before a failure stay changed.
+        /// Unknown commands match nothing and leave the list empty. An exception is written to
+        /// standard error and sets exit code 1; files written before the failure stay changed.
         /// </summary>
         static void RunCmd(string[] args) {
             try {
@@ -57,7 +57,10 @@ namespace WelleNia
                     }
                    File.WriteAllBytes(file, data);
                 }
-            } catch (System.Exception) { }
+            } catch (System.Exception e) {
+                System.Console.Error.WriteLine(e.Message);
+                System.Environment.ExitCode = 1;
+            }
         }
 
         /// <summary>
@@ -68,14 +71,14 @@ namespace WelleNia
             if (args.Length < 2) return;
             string path = args[1];
             if (!Directory.Exists(path)) return;
-            var flags = new HashSet<string>() { "-v", "-t", "-d" };
+            var flags = new HashSet<string>() { "-v", "-t", "-d", "-s", "-faq" };
             int v = System.Array.IndexOf(args, "-v");
             int t = System.Array.IndexOf(args, "-t");
             int d = System.Array.IndexOf(args, "-d");
             int s = System.Array.IndexOf(args, "-s");
             int f = System.Array.IndexOf(args, "-faq");
             string last = args.LastOrDefault();
-            if (last is null || flags.Contains(last) || flags.Contains(args[v + 1])) return;
+            if (last is null || flags.Contains(last) || new[] { v, t, s, f }.Any(i => flags.Contains(args[i + 1]))) return;
             // Rejects -d placed before any other flag, since those flags would be read as device
             // names.
             if (d > -1 && (d <= s || d <= t || d <= v || d <= f)) return;
