@@ -46,11 +46,11 @@ namespace WelleNia {
         [DllImport(Winmm, SetLastError = true, CharSet = CharSet.Auto)]
         private static extern uint waveOutOpen(ref IntPtr hwo, int uDeviceID, IntPtr lpFormat, WaveOutProcDelegate dwCallback, IntPtr dwInstance, WaveOutOpenFlags dwFlags);
         [DllImport(Winmm, SetLastError = true, CharSet = CharSet.Auto)]
-        private static extern uint waveOutPrepareHeader(IntPtr hwo, ref WAVEHDR pwh, int uSize);
+        private static extern uint waveOutPrepareHeader(IntPtr hwo, IntPtr pwh, int uSize);
         [DllImport(Winmm, SetLastError = true, CharSet = CharSet.Auto)]
-        private static extern uint waveOutUnprepareHeader(IntPtr hwo, ref WAVEHDR pwh, int uSize);
+        private static extern uint waveOutUnprepareHeader(IntPtr hwo, IntPtr pwh, int uSize);
         [DllImport(Winmm, SetLastError = true, CharSet = CharSet.Auto)]
-        private static extern uint waveOutWrite(IntPtr hwo, ref WAVEHDR pwh, int cbwh);
+        private static extern uint waveOutWrite(IntPtr hwo, IntPtr pwh, int cbwh);
         [DllImport(Winmm, SetLastError = true, CharSet = CharSet.Auto)]
         private static extern uint waveOutClose(IntPtr hwo);
         #endregion
@@ -98,7 +98,11 @@ namespace WelleNia {
             /// </summary>
             static readonly HashSet<Player> players = new HashSet<Player>();
 
-            private WAVEHDR wh;
+            /// <summary>
+            /// The WAVEHDR lives in unmanaged memory, because winmm writes to it until the device is
+            /// closed and a managed copy could be moved by the GC. Freed at finalization.
+            /// </summary>
+            private readonly IntPtr wh = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WAVEHDR)));
             private IntPtr hwo;
             private readonly PinnedWave pinnedWave;
             /// <summary>
@@ -127,10 +131,13 @@ namespace WelleNia {
                 // The buffer skips the header, so the resource must have a 44-byte header with the
                 // samples right after it. An 8044-byte resource plays 8000 bytes, one second at
                 // this rate.
-                wh = new WAVEHDR {
+                Marshal.StructureToPtr(new WAVEHDR {
                     lpData = pinnedWave.Ptr + hdr_size,
                     dwBufferLength = Properties.Resources.Wave.Length - hdr_size,
-                };
+                }, wh, false);
+            }
+            ~Player() {
+                Marshal.FreeHGlobal(wh);
             }
 
             public static uint WaveOutGetDevCaps(int dev) {
@@ -148,14 +155,14 @@ namespace WelleNia {
                 // On failure nothing was opened, and the player is dropped without being tracked.
                 if (result != 0) return result;
 
-                result = waveOutPrepareHeader(player.hwo, ref player.wh, Marshal.SizeOf(typeof(WAVEHDR)));
+                result = waveOutPrepareHeader(player.hwo, player.wh, Marshal.SizeOf(typeof(WAVEHDR)));
                 if (result != 0) return result;
 
-                players.Add(player); // keep a reference from being collected by GC
+                lock (players) players.Add(player); // keep a reference from being collected by GC
 
                 // Returns at once. MM_WOM_DONE arrives on a winmm thread when the buffer has
                 // played.
-                result = waveOutWrite(player.hwo, ref player.wh, Marshal.SizeOf(typeof(WAVEHDR)));
+                result = waveOutWrite(player.hwo, player.wh, Marshal.SizeOf(typeof(WAVEHDR)));
                 return result;
             }
 
@@ -166,14 +173,14 @@ namespace WelleNia {
                 // Sent after waveOutClose. Dropping the entry lets the player, its delegate and
                 // the pinned wave be collected.
                 case WaveOutMsg.MM_WOM_CLOSE:
-                    players.Remove(this);
+                    lock (players) players.Remove(this);
                     break;
                 // Unprepare and close run on a pool thread, never inside this callback, because
                 // winmm callbacks must not call other waveOut functions.
                 case WaveOutMsg.MM_WOM_DONE:
                     // this is to give windows a bit of breathing space so it doesn't block
                     Task.Delay(1000).ContinueWith(t => {
-                        waveOutUnprepareHeader(hwo, ref wh, Marshal.SizeOf(typeof(WAVEHDR)));
+                        waveOutUnprepareHeader(hwo, wh, Marshal.SizeOf(typeof(WAVEHDR)));
                         waveOutClose(hwo);
                     });
                     break;
