@@ -403,8 +403,8 @@ namespace WelleNia
                     FirmwareUpdateStep = FirmwareUpdateStep.PrepareUpdate;
                     var d = CurrentDeviceItem;
                     // The battery is read again right before updating, because the level may have
-                    // dropped since the device was opened.
-                    d.BatteryInfo = await Task.Run(() => BtLib.GetBattery(CurrentDeviceItem.DeviceInfo.HwVersion, CurrentDeviceItem.BtDevice.Address));
+                    // dropped since the device was opened. A device without a battery keeps its 100 %.
+                    if (!d.DeviceInfo.NoBattery) d.BatteryInfo = await Task.Run(() => BtLib.GetBattery(CurrentDeviceItem.DeviceInfo.HwVersion, CurrentDeviceItem.BtDevice.Address));
                     if (CurrentDeviceItem.BatteryLevel < 20)
                         FirmwareUpdateStep = FirmwareUpdateStep.UpdateLowBattery;
                     else
@@ -625,7 +625,11 @@ namespace WelleNia
                 OnPropertyChanged(null);
                 StartScanner();
             }
-            catch(Exception) { }
+            catch(Exception)
+            {
+                IsLoaded = false;
+                OnPropertyChanged(nameof(IsLoaded));
+            }
 
             Task.Run(WakeOutAudio);
             new Thread(CheckBluetoothEnabled).Start();
