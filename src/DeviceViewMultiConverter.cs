@@ -121,7 +121,7 @@ namespace WelleNia
                 default:
                     break;
             }
-            return null;
+            return Convert(values[0], targetType, parameter, culture);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

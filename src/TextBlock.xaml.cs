@@ -11,6 +11,15 @@ namespace WelleNia
             InitializeComponent();
             var descriptor = DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, this.GetType());
             descriptor?.AddValueChanged(this, OnTextProxyChanged);
+            // The descriptor holds its handlers strongly, so they are dropped while the control is
+            // unloaded, and added back, once, with the text checked again when it is loaded.
+            Unloaded += (s, e) => descriptor?.RemoveValueChanged(this, OnTextProxyChanged);
+            Loaded += (s, e) =>
+            {
+                descriptor?.RemoveValueChanged(this, OnTextProxyChanged);
+                descriptor?.AddValueChanged(this, OnTextProxyChanged);
+                OnTextProxyChanged(this, e);
+            };
         }
 
         /// <summary>
