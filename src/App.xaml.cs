@@ -88,7 +88,7 @@ namespace WelleNia
             if (v > 1) config.AppVersion = args[v + 1];
             if (t > 1) config.AppTitle = args[t + 1];
             if (s > 1) config.SupportLink = args[s + 1];
-            if (d > 1) config.SupportedDeviceConfigs.AddRange(System.Linq.Enumerable.Skip(args, d + 1));
+            if (d > 1) config.SupportedDeviceConfigs.AddRange(args.Skip(d + 1));
             if (f > 1) config.FAQLink = args[f + 1];
 
             // Written before any deletion, replacing an existing file.
@@ -112,10 +112,10 @@ namespace WelleNia
                     Directory.Delete(Path.Combine(path, "Data", "Devices", dev.DeviceInfo.ProjectName), true);
                 }
             }
-            foreach (var lib in Directory.EnumerateFiles(Path.Combine(path, "Data", "Lib").ToString())) {// excess lib deletion
+            foreach (var lib in Directory.EnumerateFiles(Path.Combine(path, "Data", "Lib"))) {// excess lib deletion
                 // A file is kept when its name without extension contains any kept family as a
                 // substring. With no families collected, every file in Lib is deleted.
-                if (!libNames.Any(ll => Path.GetFileNameWithoutExtension(lib).Contains(ll))) {
+                if (!libNames.Any(family => Path.GetFileNameWithoutExtension(lib).Contains(family))) {
                     File.Delete(lib);
                 }
             }
