@@ -18,11 +18,11 @@ namespace WelleNia.Localization
         /// </summary>
         public static string GetLocalization(string lang, string value)
         {
-            if (data.TryGetValue(value, out var val))
+            if (data.TryGetValue(value, out var translations))
             {
-                if (val.TryGetValue(lang, out var val2))
+                if (translations.TryGetValue(lang, out var text))
                 {
-                    return val2;
+                    return text;
                 }
             }
             return value;
@@ -56,29 +56,29 @@ namespace WelleNia.Localization
                     // with real newlines.
                     var key = item.Key.Replace("\\n", "\n");
 
-                    if (!data.TryGetValue(key, out var dic))
+                    if (!data.TryGetValue(key, out var translations))
                     {
-                        dic = new Dictionary<string, string>();
-                        data.Add(key, dic);
+                        translations = new Dictionary<string, string>();
+                        data.Add(key, translations);
                     }
 
                     // The key text stands in as the source-language value when that language has
                     // no entry of its own.
                     if (item.Value is null || item.Value.localizations?.ContainsKey(loc.sourceLanguage) != true)
                     {
-                        dic.Add(new CultureInfo(loc.sourceLanguage).ThreeLetterWindowsLanguageName, key);
+                        translations.Add(new CultureInfo(loc.sourceLanguage).ThreeLetterWindowsLanguageName, key);
                     }
 
                     if (item.Value?.localizations?.Count > 0)
                     {
-                        foreach (var item2 in item.Value.localizations)
+                        foreach (var localization in item.Value.localizations)
                         {
-                            if (!string.IsNullOrEmpty(item2.Value?.stringUnit?.value))
+                            if (!string.IsNullOrEmpty(localization.Value?.stringUnit?.value))
                             {
                                 // Add throws if two culture codes share a three-letter name, or a
                                 // key repeats after newline conversion; an unknown culture name
                                 // also throws.
-                                dic.Add(new CultureInfo(item2.Key).ThreeLetterWindowsLanguageName, item2.Value.stringUnit.value.Replace("\\n", "\n"));
+                                translations.Add(new CultureInfo(localization.Key).ThreeLetterWindowsLanguageName, localization.Value.stringUnit.value.Replace("\\n", "\n"));
                             }
                         }
 
