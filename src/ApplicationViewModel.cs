@@ -58,7 +58,7 @@ namespace WelleNia
         public int UpdateProgress { get; private set; }
 
         bool filterDevices = true;
-        private readonly object deviceItemCommandHandler = new object();
+        private readonly object deviceItemSync = new object();
 
         bool isBluetoothEnabled = false;
         public bool IsBluetoothDisabled => !isBluetoothEnabled && IsLoaded;
@@ -264,8 +264,7 @@ namespace WelleNia
 
                     Application.Current?.Dispatcher?.Invoke(() => { ResetDeviceItems(list); });
 
-                    var timeout = Config.ScanTimeout;
-                    Task.Delay(timeout).ContinueWith(t => { new Thread(ScanDevicesProc).Start(); });
+                    Task.Delay(Config.ScanTimeout).ContinueWith(t => { new Thread(ScanDevicesProc).Start(); });
                 }
                 else
                     OnPropertyChanged(nameof(IsScanning));
@@ -297,7 +296,7 @@ namespace WelleNia
         private void DeviceItemCommandHandlerProc(object arg)
         {
             // A request arriving while another is processed is dropped, not queued.
-            if (!Monitor.TryEnter(deviceItemCommandHandler)) return;
+            if (!Monitor.TryEnter(deviceItemSync)) return;
             try
             {
                 var p = (DeviceItemCommandHandlerProcParams)arg;
@@ -386,7 +385,7 @@ namespace WelleNia
             catch (Exception) { }
             finally
             {
-                Monitor.Exit(deviceItemCommandHandler);
+                Monitor.Exit(deviceItemSync);
             }
 
             // Reached only after an exception. UnknownVersion lets the step command retry with a

@@ -15,7 +15,7 @@ namespace WelleNia {
             this.action = action;
             this.canExecute = canExecute;
         }
-        public CommandHandler(Action<T> action) : this(action, null) { this.action = action; }
+        public CommandHandler(Action<T> action) : this(action, null) { }
 
         public event EventHandler CanExecuteChanged {
             add { CommandManager.RequerySuggested += value; }
